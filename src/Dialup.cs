@@ -86,10 +86,11 @@ namespace CyreZo
                                 // while one is in progress.
                                 if (!isCriticalActRunning)
                                 {
+                                    localMediaAvailable = getDialTone();
                                     // On the first pass the current status is reported with code
-                                    // 11402, whatever the value of mediaAvailable.
+                                    // 11402 when available, 11403 when not.
                                     if (isFirstTime)
-                                        this.onMediaStateChanged(11402, "Media availability changed. New status: " + mediaAvailable.ToString());
+                                        this.onMediaStateChanged(mediaAvailable ? 11402 : 11403, "Media availability changed. New status: " + mediaAvailable.ToString());
                                     if (mediaAvailable != localMediaAvailable)
                                     {
                                         mediafirstCheck = false;
@@ -336,6 +337,7 @@ namespace CyreZo
                 isReady = ret = true;
                 ret = true;
                 objHandler.Log(LogInfoLevel.INFO, "Device opened...", "CyreZo");
+                onDeviceInitialized(11401, "Device opened...");
             }
             catch (Exception e)
             {
@@ -466,19 +468,18 @@ namespace CyreZo
                 // here, so other exceptions pass through unchanged.
                 refToRASCon.ConnectSyncDlg(((PCCardModem)(this.SelectedDevice)).Name, ((DialupProfile)profile).DialupInformation, ((DialupProfile)profile).UserCredentials);
                 retVal = true;
+                m_netState = NetworkStateType.Connected;
+                connected = true;
                 if (ConnectionStateChanged != null)
                 {
-                    m_netState = NetworkStateType.Connected;
                     Delegate[] delarr = ConnectionStateChanged.GetInvocationList();
                     // BeginInvoke on a delegate with more than one target throws
-                    // ArgumentException. That is why, when there are several subscribers, only the
-                    // first one is notified. Code 10202 means a successful connect.
-                    if (delarr.Length == 1)
-                        ConnectionStateChanged.BeginInvoke(NetworkType.Dialup, 10202, "Dialup network connection successful.", null, null);
-                    else if (delarr.Length > 1)
-                        ((StateChangedDelegate)delarr[0]).BeginInvoke(NetworkType.Dialup, 10202, "Dialup network connection successful.", null, null);
-                    connected = true;
+                    // ArgumentException, so each subscriber is invoked on its own. Code 10202
+                    // means a successful connect.
+                    foreach (StateChangedDelegate del in delarr)
+                        del.BeginInvoke(NetworkType.Dialup, 10202, "Dialup network connection successful.", null, null);
                 }
+                onNetworkStateChanged(10202, "Dialup network connection successful.", NetworkStateType.Connected);
             }
             catch (ZMException e)
             {
@@ -635,14 +636,13 @@ namespace CyreZo
                 if (ConnectionStateChanged != null)
                 {
                     Delegate[] delarr = ConnectionStateChanged.GetInvocationList();
-                    // Same single-target restriction as in Connect. Code 10204 reports the
+                    // Each subscriber is invoked on its own, as in Connect. Code 10204 reports the
                     // disconnect.
-                    if (delarr.Length == 1)
-                        ConnectionStateChanged.BeginInvoke(NetworkType.Dialup, 10204, "Dialup network disconnection successful.", null, null);
-                    else if (delarr.Length > 1)
-                        ((StateChangedDelegate)delarr[0]).BeginInvoke(NetworkType.Dialup, 10204, "Dialup network disconnection successful.", null, null);
+                    foreach (StateChangedDelegate del in delarr)
+                        del.BeginInvoke(NetworkType.Dialup, 10204, "Dialup network disconnection successful.", null, null);
                 }
                 connected = false;
+                onNetworkStateChanged(10204, "Dialup network disconnection successful.", NetworkStateType.Disconnected);
             }
             else
                 throw new ZMException(50203, "Invalid connection reference.");
@@ -659,10 +659,8 @@ namespace CyreZo
                 if (curConInfo.IPAddress.Length == 0 || curConInfo.IPAddress == "0.0.0.0")
                     refToRASCon.GetConnectionInfo(ref curConInfo.IPAddress);
                 Delegate[] delarr = TrafficOccurred.GetInvocationList();
-                if (delarr.Length == 1)
-                    TrafficOccurred.BeginInvoke(NetworkType.Dialup, sentbytes, recdbytes, null, null);
-                else if (delarr.Length > 1)
-                    ((TrafficOccurredDelegate)delarr[0]).BeginInvoke(NetworkType.Dialup, sentbytes, recdbytes, null, null);
+                foreach (TrafficOccurredDelegate del in delarr)
+                    del.BeginInvoke(NetworkType.Dialup, sentbytes, recdbytes, null, null);
             }
 		}
 
@@ -684,12 +682,11 @@ namespace CyreZo
                     if (ConnectionStateChanged != null)
                     {
                         Delegate[] delarr = ConnectionStateChanged.GetInvocationList();
-                        if (delarr.Length == 1)
-                            ConnectionStateChanged.BeginInvoke(NetworkType.Dialup, 10204, "Dialup network disconnection successful.", null, null);
-                        else if (delarr.Length > 1)
-                            ((StateChangedDelegate)delarr[0]).BeginInvoke(NetworkType.Dialup, 10204, "Dialup network disconnection successful.", null, null);
+                        foreach (StateChangedDelegate del in delarr)
+                            del.BeginInvoke(NetworkType.Dialup, 10204, "Dialup network disconnection successful.", null, null);
                     }
                     connected = false;
+                    onNetworkStateChanged(10204, "Dialup network disconnection successful.", NetworkStateType.Disconnected);
 
                     //Clear all cached values of the current profile.
                     m_netState = NetworkStateType.Disconnected;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -14,6 +15,7 @@ public class DialupTests : IDisposable
 {
 	private static readonly ModemStandIn modem = new ModemStandIn();
 	private readonly BlockingCollection<string> events = new BlockingCollection<string>();
+	private readonly List<string> pending = new List<string>();
 	private readonly Dialup dialup = new Dialup();
 
 	public DialupTests()
@@ -24,8 +26,10 @@ public class DialupTests : IDisposable
 		device.Name = "Test modem";
 		device.Port = modem.Port;
 		dialup.SelectedDevice = device;
+		dialup.DeviceInitialized += (type, code, message) => events.Add("Device " + code + " " + message);
 		dialup.MediaStateChanged += (type, code, message) => events.Add("Media " + code + " " + message);
 		dialup.ConnectionStateChanged += (type, code, message) => events.Add("Connection " + code);
+		dialup.NetworkStateChanged += (type, code, message, state) => events.Add("Network " + code + " " + state);
 		dialup.TrafficOccurred += (type, sent, received) => events.Add("Traffic " + type);
 	}
 
@@ -58,14 +62,19 @@ public class DialupTests : IDisposable
 		return profile;
 	}
 
-	// Waits for an event that starts with the text, passing over the others.
+	// Waits up to ten seconds for an event that starts with the text and takes it; the others
+	// stay for later calls.
 	private void Expect(string text)
 	{
+		DateTime deadline = DateTime.Now.AddSeconds(10);
 		string next;
-		while (events.TryTake(out next, 10000))
-			if (next.StartsWith(text))
-				return;
-		Assert.Fail("No event " + text);
+		while (pending.FindIndex(e => e.StartsWith(text)) < 0)
+		{
+			if (!events.TryTake(out next, Math.Max(0, (int)(deadline - DateTime.Now).TotalMilliseconds)))
+				Assert.Fail("No event " + text);
+			pending.Add(next);
+		}
+		pending.RemoveAt(pending.FindIndex(e => e.StartsWith(text)));
 	}
 
 	private static void Ip(string arguments)
@@ -76,19 +85,59 @@ public class DialupTests : IDisposable
 	}
 
 	[Fact]
-	public void OpenDevice_ReportsMedia()
+	public void OpenDevice_ReportsDeviceAndDialTone()
 	{
 		Assert.True(dialup.OpenDevice());
-		Expect("Media 1140");
+		Expect("Device 11401 Device opened...");
+		Expect("Media 11402 Media availability changed. New status: True");
+		Assert.True(dialup.Available);
 	}
 
 	[Fact]
-	public void Connect_ReportsConnected()
+	public void OpenDevice_WithLineUnplugged_ReportsOnlyNoMedia()
 	{
+		modem.Plugged = false;
+		dialup.OpenDevice();
+		Expect("Media 11403 Media availability changed. New status: False");
+		Thread.Sleep(2000);
+		Assert.DoesNotContain(events, e => e.StartsWith("Media"));
+	}
+
+	[Fact]
+	public void LineUnplugged_WhileConnected_ReportsNoMedia()
+	{
+		dialup.OpenDevice();
+		Connection.Connect(Profile("5551234"));
+		Expect("Media 11403");
+		Expect("Media 11402");
+		modem.Plugged = false;
+		Expect("Media 11403 Media availability changed. New status: False");
+		Assert.False(dialup.Available);
+	}
+
+	[Fact]
+	public void Connect_ReportsConnectedToEverySubscriber()
+	{
+		dialup.ConnectionStateChanged += (type, code, message) => events.Add("Connection " + code);
 		dialup.OpenDevice();
 		Assert.True(Connection.Connect(Profile("5551234")));
 		Expect("Connection 10202");
+		Expect("Connection 10202");
+		Expect("Network 10202 Connected");
 		Assert.Equal(NetworkStateType.Connected, dialup.ActiveState);
+	}
+
+	[Fact]
+	public void Connect_WithoutSubscribers_MarksConnected()
+	{
+		Dialup bare = new Dialup();
+		bare.SelectedDevice = dialup.SelectedDevice;
+		bare.OpenDevice();
+		Assert.True(((IConnection)bare).Connect(Profile("5551234")));
+		Assert.Equal(NetworkStateType.Connected, bare.ActiveState);
+		bare.NetworkStateChanged += (type, code, message, state) => events.Add("Network " + code);
+		bare.CloseDevice();
+		Expect("Network 10204");
 	}
 
 	[Fact]
@@ -120,17 +169,21 @@ public class DialupTests : IDisposable
 		Connection.Connect(Profile("5551234"));
 		Ip("link del dialup0");
 		Expect("Connection 10204");
+		Expect("Network 10204 Disconnected");
 		Assert.Equal(NetworkStateType.Disconnected, dialup.ActiveState);
 	}
 
 	[Fact]
-	public void Disconnect_ReportsDisconnected()
+	public void Disconnect_ReportsDisconnectedAndClearsTheIPAddress()
 	{
 		dialup.OpenDevice();
 		Connection.Connect(Profile("5551234"));
+		Expect("Traffic Dialup");
 		Assert.True(Connection.Disconnect());
 		Expect("Connection 10204");
+		Expect("Network 10204 Disconnected");
 		Assert.Equal(NetworkStateType.Disconnected, dialup.ActiveState);
+		Assert.Equal("", Connection.ConnectInfo.IPAddress);
 	}
 
 	[Fact]
