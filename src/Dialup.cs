@@ -257,7 +257,7 @@ namespace CyreZo
                 }
                 catch (Exception)
                 {
-                    new Exception("Problem in port opening...");
+                    throw new Exception("Problem in port opening...");
                 }
                 finally
                 {
@@ -278,16 +278,16 @@ namespace CyreZo
 		public Dialup():base()
 		{
             pluginId = "DialupPlugin";
-			// The thread is created once here. Thread.Start may be called only once per Thread
-			// object. It is a background thread, so it does not keep the process alive.
+			// Thread.Start may be called only once per Thread object, so OpenDevice makes a new
+			// thread after a CloseDevice. It is a background thread, so it does not keep the
+			// process alive.
 			thrdDialup = new Thread(new ThreadStart(this.runDialupProcesses));
 			thrdDialup.IsBackground = true;
 			continueThread = false;
 			m_NetworkType = NetworkType.Dialup;
             objHandler = BugsHandler.BugsHandler.Instance;
 
-            // This connection is replaced when RasInstance supplies an existing RAS handle. Its
-            // state-change handler is attached only here.
+            // This connection is replaced when RasInstance supplies an existing RAS handle.
             refToRASCon = new RASConnection("ZMDialup Connection");
 			refToRASCon.TrafficOccurred += new TrafficOccurredDelegate(refToRASCon_TrafficOccurred);
 			refToRASCon.ConnectionStateChanged += new DialupConStateChangedDelegate(refToRASCon_ConnectionStateChanged);
@@ -329,6 +329,18 @@ namespace CyreZo
 
                 enabled = true;
                 objHandler.Log(LogInfoLevel.TRACE, "Initializing thread...", "CyreZo");
+                // After CloseDevice the thread has ended, the shutdown event is closed and the
+                // RAS connection is gone, so this open makes new ones and checks media afresh.
+                if (thrdDialup.ThreadState != ThreadState.Unstarted)
+                {
+                    thrdDialup = new Thread(new ThreadStart(this.runDialupProcesses));
+                    thrdDialup.IsBackground = true;
+                    shutdownDevice = new ManualResetEvent(false);
+                    refToRASCon = new RASConnection("ZMDialup Connection");
+                    refToRASCon.TrafficOccurred += new TrafficOccurredDelegate(refToRASCon_TrafficOccurred);
+                    refToRASCon.ConnectionStateChanged += new DialupConStateChangedDelegate(refToRASCon_ConnectionStateChanged);
+                    isFirstTime = true;
+                }
                 // continueThread must be true before Start, or the inner loop would exit
                 // immediately.
                 startThread();
@@ -348,7 +360,7 @@ namespace CyreZo
                 lock (this)
                 {
                     isCriticalActRunning = false;
-                    isReady = true;
+                    isReady = ret;
                 }
             }
 			return ret;
@@ -587,15 +599,18 @@ namespace CyreZo
 		{
             try
             {
-                // The traffic handler is detached so the old connection no longer reports into
-                // this instance.
+                // The handlers are detached and the old connection disposed, so it no longer
+                // reports into this instance.
                 if (refToRASCon != null)
                 {
                     refToRASCon.TrafficOccurred -= new TrafficOccurredDelegate(refToRASCon_TrafficOccurred);
+                    refToRASCon.ConnectionStateChanged -= new DialupConStateChangedDelegate(refToRASCon_ConnectionStateChanged);
+                    refToRASCon.Dispose();
                     refToRASCon = null;
                 }
                 refToRASCon = new RASConnection("ZMDialup Connection", hRasConn);
                 refToRASCon.TrafficOccurred += new TrafficOccurredDelegate(refToRASCon_TrafficOccurred);
+                refToRASCon.ConnectionStateChanged += new DialupConStateChangedDelegate(refToRASCon_ConnectionStateChanged);
                 // Connection info is reset so the IP address is queried again from the new handle.
                 curConInfo = new CurrentConnectionInfo();
                 curConInfo.IPAddress = "";

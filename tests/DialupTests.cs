@@ -204,7 +204,7 @@ public class DialupTests : IDisposable
 	}
 
 	[Fact]
-	public void CloseDevice_EndsTheThread()
+	public void CloseDevice_EndsTheThread_AndTheDeviceOpensAgain()
 	{
 		dialup.OpenDevice();
 		Assert.True(dialup.CloseDevice());
@@ -212,5 +212,8 @@ public class DialupTests : IDisposable
 		Assert.False(thread.IsAlive);
 		ConnectionException e = Assert.Throws<ConnectionException>(() => Connection.Disconnect());
 		Assert.Equal(50205, e.Code);
+		Assert.True(dialup.OpenDevice());
+		Expect("Media 11402");
+		Assert.True(Connection.Connect(Profile("5551234")));
 	}
 }
