@@ -413,7 +413,7 @@ namespace CyreZo
                 {
                     // These clean-up steps run even if stopping the thread failed. Afterwards
                     // refToRASCon is null, so the connect and disconnect paths have no connection
-                    // to use.
+                    // to use until OpenDevice makes a new one.
                     if (shutdownDevice != null)
                         shutdownDevice.Close();
                     refToRASCon.TrafficOccurred -= new TrafficOccurredDelegate(refToRASCon_TrafficOccurred);
