@@ -57,9 +57,6 @@ namespace CyreZo
 			// waiting.
 			while(!shutdownDevice.WaitOne(TIMEOUT_VALUE,false))
 			{
-				int i = 0, j = 0;
-
-				int inc=0;
 				bool localMediaAvailable=false;
                 
                 //Loop till stop is set
@@ -71,7 +68,6 @@ namespace CyreZo
                     // ms.
                     while (continueThread)
                     {
-                        inc++;
                         if (!continueThread)
                             break;
 
