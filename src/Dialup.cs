@@ -343,7 +343,6 @@ namespace CyreZo
                 objHandler.Log(LogInfoLevel.TRACE, "Beginning thread...", "CyreZo");
                 thrdDialup.Start();
                 isReady = ret = true;
-                ret = true;
                 objHandler.Log(LogInfoLevel.INFO, "Device opened...", "CyreZo");
                 onDeviceInitialized(11401, "Device opened...");
             }
@@ -493,7 +492,7 @@ namespace CyreZo
             {
                 retVal = false;
                 // The original ZMException is kept as the inner exception under code 50203.
-                throw new ConnectionException(50203, "Cannot make connection.", e); ;
+                throw new ConnectionException(50203, "Cannot make connection.", e);
             }
             finally
             {
